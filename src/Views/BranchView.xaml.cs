@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace KatipBrowser.Views
+{
+    public partial class BranchView : UserControl
+    {
+        public BranchView()
+        {
+            InitializeComponent();
+        }
+    }
+}
