@@ -1,0 +1,70 @@
+using KatipBrowser.Models;
+
+namespace KatipBrowser.Services;
+
+/// <summary>
+/// Şube sözleşmelerini İSG-KATİP token'ı ile portala senkronize eder; her şube için 30 dakikada bir tekrarlar.
+/// </summary>
+public sealed class SyncService : IDisposable
+{
+    private static readonly TimeSpan Interval = TimeSpan.FromMinutes(30);
+    private readonly ApiService _apiService;
+    private readonly Dictionary<int, Timer> _timers = new();
+
+    public SyncService(ApiService apiService)
+    {
+        _apiService = apiService;
+    }
+
+    public async Task<List<SyncResult>> SyncAsync(SyncRequest request)
+    {
+        return new List<SyncResult>
+        {
+            await RunModuleAsync("Personel Sözleşmeleri", () => _apiService.SyncPersonelSozlesmeleriAsync(request)),
+            await RunModuleAsync("Hizmet Sözleşmeleri", () => _apiService.SyncHizmetSozlesmeleriAsync(request)),
+            await RunModuleAsync("CRM Müşterileri", () => _apiService.SyncCustomersAsync(request.CompanyId, request.BranchId))
+        };
+    }
+
+    private static async Task<SyncResult> RunModuleAsync(string moduleName, Func<Task> sync)
+    {
+        var result = new SyncResult { ModuleName = moduleName };
+        try
+        {
+            await sync();
+            result.IsSuccess = true;
+        }
+        catch (Exception ex)
+        {
+            result.ErrorMessage = ex.Message;
+        }
+        result.Timestamp = DateTime.Now;
+        return result;
+    }
+
+    public void Start(SyncRequest request)
+    {
+        lock (_timers)
+        {
+            Stop(request.BranchId);
+            _timers[request.BranchId] = new Timer(_ => _ = SyncAsync(request), null, TimeSpan.Zero, Interval);
+        }
+    }
+
+    public void Stop(int branchId)
+    {
+        lock (_timers)
+        {
+            if (_timers.Remove(branchId, out var timer)) timer.Dispose();
+        }
+    }
+
+    public void Dispose()
+    {
+        lock (_timers)
+        {
+            foreach (var timer in _timers.Values) timer.Dispose();
+            _timers.Clear();
+        }
+    }
+}
