@@ -14,9 +14,9 @@ namespace KatipBrowser.Services
     public class ApiService
     {
         private readonly HttpClient _httpClient;
-        private const string AuthBaseUrl = "https://auth.api.portal.example";
-        private const string CoreBaseUrl = "https://core.api.portal.example";
-        private const string CrmBaseUrl = "https://crm.api.portal.example";
+        private static string AuthBaseUrl => Environment.GetEnvironmentVariable("KATIPBROWSER_PORTAL_URL") ?? "https://auth.api.portal.example";
+        private static string CoreBaseUrl => Environment.GetEnvironmentVariable("KATIPBROWSER_PORTAL_URL") ?? "https://core.api.portal.example";
+        private static string CrmBaseUrl => Environment.GetEnvironmentVariable("KATIPBROWSER_PORTAL_URL") ?? "https://crm.api.portal.example";
         private string _authToken = string.Empty;
 
         public int CurrentUserId { get; private set; }

@@ -16,7 +16,7 @@ namespace KatipBrowser.Services
     /// </summary>
     public class IsgKatipApiService
     {
-        private const string BaseUrl = "https://isgkatip.csgb.gov.tr/be";
+        private static string BaseUrl => Environment.GetEnvironmentVariable("KATIPBROWSER_ISGKATIP_URL") ?? "https://isgkatip.csgb.gov.tr/be";
         private readonly HttpClient _httpClient;
         private string _katipToken = string.Empty;
 
