@@ -155,7 +155,7 @@ namespace KatipBrowser
                 }
             };
 
-            var contractView = new IsgKatipContractView { DataContext = viewModel };
+            var contractView = new ContractView { DataContext = viewModel };
             MainContent.Content = contractView;
             MainContent.Visibility = Visibility.Visible;
         }

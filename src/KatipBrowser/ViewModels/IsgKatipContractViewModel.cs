@@ -435,14 +435,14 @@ namespace KatipBrowser.ViewModels
             try
             {
                 var result = await _isgApi.CreateSozlesmeAsync(
-                    inskey: SelectedSozlesmeTuru.Key.BsnInterId.ToString(),
+                    bsnInterId: SelectedSozlesmeTuru.Key.BsnInterId.ToString(),
                     sgkDetsisNo: SgkDetsisNo,
                     hekimTc: HekimTc,
-                    sozlesmeTipi: SelectedTip,
-                    calismaSuresi: CalismaSuresi,
-                    sozlesmeAdi: SelectedSozlesmeTuru.Name,
-                    progressCallback: LogProgress,
-                    onContractCreated: async (contractId, instanceId) =>
+                    sozlesmeTipiCharValId: SelectedTip,
+                    calismaSuresiDk: CalismaSuresi,
+                    businessInteractionName: SelectedSozlesmeTuru.Name,
+                    onProgress: LogProgress,
+                    onStarted: async (contractId, instanceId) =>
                     {
                         await RecordAsync(contractId, instanceId, "Started");
                     });
