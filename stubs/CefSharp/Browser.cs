@@ -38,7 +38,6 @@ namespace CefSharp
         bool IsValid { get; }
         bool IsMain { get; }
         string Url { get; }
-        void LoadUrl(string url);
         void ExecuteJavaScriptAsync(string code, string scriptUrl = "about:blank", int startLine = 1);
         Task<JavascriptResponse> EvaluateScriptAsync(string script, string scriptUrl = "about:blank", int startLine = 1, TimeSpan? timeout = null, bool useImmediatelyInvokedFuncExpression = false);
         void Copy();

@@ -72,7 +72,7 @@ namespace CefSharp.Wpf
 
         public StandInBrowser(ChromiumWebBrowser control) => _control = control;
 
-        public IFrame MainFrame => new StandInFrame(this, _index >= 0 ? _history[_index] : "about:blank");
+        public IFrame MainFrame => new StandInFrame(_index >= 0 ? _history[_index] : "about:blank");
         public IFrame FocusedFrame => MainFrame;
         public bool CanGoBack => _index > 0;
         public bool CanGoForward => _index < _history.Count - 1;
@@ -100,21 +100,15 @@ namespace CefSharp.Wpf
             _index += step;
             _control.RaiseLoad();
         }
-
-        public void Open(string url) => _control.Load(url);
     }
 
     internal sealed class StandInFrame : IFrame
     {
-        private readonly StandInBrowser _browser;
-
-        public StandInFrame(StandInBrowser browser, string url) => (_browser, Url) = (browser, url);
+        public StandInFrame(string url) => Url = url;
 
         public bool IsValid => true;
         public bool IsMain => true;
         public string Url { get; }
-
-        public void LoadUrl(string url) => _browser.Open(url);
 
         public void ExecuteJavaScriptAsync(string code, string scriptUrl = "about:blank", int startLine = 1) { }
 
