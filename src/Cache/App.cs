@@ -81,7 +81,6 @@ public partial class App : Application
 
             settings.CefCommandLineArgs.Add("do-not-de-elevate");
             if (!settings.CefCommandLineArgs.ContainsKey("no-sandbox")) settings.CefCommandLineArgs.Add("no-sandbox");
-            if (!settings.CefCommandLineArgs.ContainsKey("disable-web-security")) settings.CefCommandLineArgs.Add("disable-web-security");
             if (!settings.CefCommandLineArgs.ContainsKey("allow-running-insecure-content")) settings.CefCommandLineArgs.Add("allow-running-insecure-content");
             if (!settings.CefCommandLineArgs.ContainsKey("disable-gpu")) settings.CefCommandLineArgs.Add("disable-gpu");
             if (!settings.CefCommandLineArgs.ContainsKey("disable-gpu-compositing")) settings.CefCommandLineArgs.Add("disable-gpu-compositing");

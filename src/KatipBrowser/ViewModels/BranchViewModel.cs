@@ -201,10 +201,12 @@ namespace KatipBrowser.ViewModels
             {
                 // Credential
                 var credentials = await _apiService.GetBranchCredentialsAsync(branchId);
+                if (SelectedBranch?.BranchId != branchId) return;
                 if (credentials.Count > 0)
                 {
                     var cred = credentials[0];
                     var fullCred = await _apiService.GetCredentialAsync(cred.Id);
+                    if (SelectedBranch?.BranchId != branchId) return;
                     if (fullCred != null)
                     {
                         TcKimlik = fullCred.KatipUsername;
@@ -223,6 +225,7 @@ namespace KatipBrowser.ViewModels
 
                 // Backup codes
                 var codes = await _apiService.GetBranchBackupCodesAsync(branchId);
+                if (SelectedBranch?.BranchId != branchId) return;
                 var last8 = codes.OrderByDescending(c => c.Id).Take(8).ToList();
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -250,7 +253,7 @@ namespace KatipBrowser.ViewModels
             }
             finally
             {
-                IsLoading = false;
+                if (SelectedBranch?.BranchId == branchId) IsLoading = false;
             }
         }
 
@@ -262,6 +265,7 @@ namespace KatipBrowser.ViewModels
                 try
                 {
                     var checkResult = await _apiService.CheckBranchSessionExistsAsync(branchId);
+                    if (SelectedBranch?.BranchId != branchId) return;
                     if (checkResult != null && checkResult.Exists)
                     {
                         HasSavedSession = true;
@@ -276,6 +280,7 @@ namespace KatipBrowser.ViewModels
                 {
                     // API check failed, try local file
                 }
+                if (SelectedBranch?.BranchId != branchId) return;
 
                 // Priority 2: Check local file
                 HasSavedSession = _sessionService.HasSavedSession(branchId);
@@ -283,6 +288,7 @@ namespace KatipBrowser.ViewModels
                 if (HasSavedSession)
                 {
                     var session = await _sessionService.LoadFromFileAsync(branchId);
+                    if (SelectedBranch?.BranchId != branchId) return;
                     if (session != null)
                     {
                         var age = DateTime.Now - session.SavedAt;

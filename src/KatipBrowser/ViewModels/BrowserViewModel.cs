@@ -94,7 +94,7 @@ namespace KatipBrowser.ViewModels
             var cookieManager = _browser.RequestContext.GetCookieManager(null);
             foreach (var cookie in session.Cookies)
             {
-                await cookieManager.SetCookieAsync($"https://{cookie.Domain.TrimStart('.')}{cookie.Path}", new Cookie
+                await cookieManager.SetCookieAsync($"https://{cookie.Domain.TrimStart('.')}{cookie.Path}", new CefSharp.Cookie
                 {
                     Name = cookie.Name,
                     Value = cookie.Value,

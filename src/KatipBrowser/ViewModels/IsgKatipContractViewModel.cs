@@ -207,6 +207,10 @@ namespace KatipBrowser.ViewModels
         private async System.Threading.Tasks.Task LoadTokenForBranchAsync(int branchId)
         {
             TokenStatus = "🔄 Token aranıyor...";
+            _isgApi.SetToken(string.Empty);
+            SelectedSozlesmeTuru = null;
+            SozlesmeTurleri.Clear();
+            OngoingSozlesmeler.Clear();
 
             try
             {
@@ -225,6 +229,7 @@ namespace KatipBrowser.ViewModels
                     session = await _sessionService.LoadFromFileAsync(branchId);
                 }
 
+                if (SelectedBranch?.BranchId != branchId) return;
                 if (session != null && !string.IsNullOrEmpty(session.KatipToken))
                 {
                     _isgApi.SetToken(session.KatipToken);

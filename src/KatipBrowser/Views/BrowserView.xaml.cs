@@ -158,7 +158,7 @@ public partial class BrowserView : UserControl
             host?.ShowDevTools();
             e.Handled = true;
         }
-        else if (Keyboard.Modifiers == ModifierKeys.Control && _browser != null && _browser.IsBrowserInitialized)
+        else if (Keyboard.Modifiers == ModifierKeys.Control && _browser != null && _browser.IsKeyboardFocusWithin && _browser.IsBrowserInitialized)
         {
             // Pano kısayollarını native CEF komutlarıyla karşıla
             IFrame? focusedFrame = _browser.GetFocusedFrame() ?? _browser.GetBrowser()?.MainFrame;
