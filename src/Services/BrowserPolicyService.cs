@@ -10,7 +10,7 @@ public sealed class BrowserPolicyService
     [
         ("Chrome", @"SOFTWARE\Policies\Google\Chrome\URLBlocklist", Domain),
         ("Edge", @"SOFTWARE\Policies\Microsoft\Edge\URLBlocklist", Domain),
-        ("Firefox", @"SOFTWARE\Policies\Mozilla\Firefox\WebsiteFilter\Block", "*://isgkatip.csgb.gov.tr/*")
+        ("Firefox", @"SOFTWARE\Policies\Mozilla\Firefox\WebsiteFilter\Block", $"*://{Domain}/*")
     ];
 
     private readonly IBrowserPolicyStore _store;

@@ -45,7 +45,7 @@ namespace KatipBrowser.Services
             request.Headers.TryAddWithoutValidation("token", _katipToken);
             
             // DETAYLI API LOG
-            LogToFile($"\n{'=' .ToString().PadRight(80, '=')}");
+            LogToFile($"\n{new string('=', 80)}");
             LogToFile($"[{DateTime.Now:HH:mm:ss.fff}] POST {endpoint}");
             LogToFile($"URL: {url}");
             LogToFile($"TOKEN: {(string.IsNullOrEmpty(_katipToken) ? "(yok)" : "***")}");
@@ -54,8 +54,8 @@ namespace KatipBrowser.Services
             var response = await _httpClient.SendAsync(request);
             var responseBody = await response.Content.ReadAsStringAsync();
             LogToFile($"\n[{DateTime.Now:HH:mm:ss.fff}] RESPONSE ({response.StatusCode}):");
-            LogToFile($"{FormatJson(responseBody)}");
-            LogToFile($"{'=' .ToString().PadRight(80, '=')}");
+            LogToFile(FormatJson(responseBody));
+            LogToFile(new string('=', 80));
 
 
             if (!response.IsSuccessStatusCode)
