@@ -465,7 +465,6 @@ namespace KatipBrowser
 
             var identities = new HashSet<string>(StringComparer.Ordinal);
             _openingStandalone = true;
-            KatipBrowser.Views.StandaloneBrowserView view;
             try
             {
                 var access = await _apiService.GetUserBranchesAsync(userId);
@@ -502,7 +501,7 @@ namespace KatipBrowser
                 _openingStandalone = false;
             }
 
-            view = new KatipBrowser.Views.StandaloneBrowserView(katip, identities);
+            var view = new KatipBrowser.Views.StandaloneBrowserView(katip, identities);
             view.OnHome += ShowBranchSelection;
             var tab = new BrowserTab
             {
