@@ -47,7 +47,7 @@ namespace KatipBrowser
                 UserInfoReportStatus.DataContext = _apiService.UserInfoReports;
                 _configService = new ConfigService();
                 _turnstileService = new TurnstileService();
-                _syncService = new SyncService(_apiService);
+                _syncService = new SyncService(_apiService, App.Log);
                 Log("Services created OK");
 
                 var config = _configService.Load();

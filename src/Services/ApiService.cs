@@ -274,7 +274,7 @@ namespace KatipBrowser.Services
                 return await GetAsync<KatipToken>(
                     $"{AuthBaseUrl}/api/BranchKatipToken/by-branch/{branchId}");
             }
-            catch
+            catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotFound)
             {
                 return null;
             }

@@ -13,6 +13,7 @@ public class ConfigService
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), 
                      "OsgbKatipBrowser");
     private static readonly string ConfigFilePath = Path.Combine(AppDataPath, "config.json");
+    private bool _readFailed;
 
     public static string GetCachePath(int branchId)
     {
@@ -23,6 +24,7 @@ public class ConfigService
 
     public AppConfig Load()
     {
+        _readFailed = false;
         try
         {
             if (File.Exists(ConfigFilePath))
@@ -32,6 +34,10 @@ public class ConfigService
                 config.SavedPassword = Unprotect(config.SavedPassword);
                 return config;
             }
+        }
+        catch (IOException)
+        {
+            _readFailed = true;
         }
         catch (Exception)
         {
@@ -84,6 +90,7 @@ public class ConfigService
     public void UpdateToken(string token)
     {
         var config = Load();
+        if (_readFailed) return;
         config.AuthToken = token;
         Save(config);
     }
@@ -91,6 +98,7 @@ public class ConfigService
     public void UpdateUser(int userId, string fullName)
     {
         var config = Load();
+        if (_readFailed) return;
         config.UserId = userId;
         config.UserFullName = fullName;
         Save(config);
@@ -99,6 +107,7 @@ public class ConfigService
     public void UpdateBranch(int branchId)
     {
         var config = Load();
+        if (_readFailed) return;
         config.LastSelectedBranchId = branchId;
         Save(config);
     }
@@ -106,6 +115,7 @@ public class ConfigService
     public void SaveCredentials(string username, string password, bool remember)
     {
         var config = Load();
+        if (_readFailed) return;
         config.RememberCredentials = remember;
         if (remember)
         {

@@ -10,10 +10,12 @@ public sealed class SyncService : IDisposable
     private static readonly TimeSpan Interval = TimeSpan.FromMinutes(30);
     private readonly ApiService _apiService;
     private readonly Dictionary<int, Timer> _timers = new();
+    private readonly Action<string>? _log;
 
-    public SyncService(ApiService apiService)
+    public SyncService(ApiService apiService, Action<string>? log = null)
     {
         _apiService = apiService;
+        _log = log;
     }
 
     public async Task<List<SyncResult>> SyncAsync(SyncRequest request)
@@ -47,7 +49,11 @@ public sealed class SyncService : IDisposable
         lock (_timers)
         {
             Stop(request.BranchId);
-            _timers[request.BranchId] = new Timer(_ => _ = SyncAsync(request), null, TimeSpan.Zero, Interval);
+            _timers[request.BranchId] = new Timer(async _ =>
+            {
+                foreach (var failed in (await SyncAsync(request)).Where(r => !r.IsSuccess))
+                    _log?.Invoke($"[Şube {request.BranchId}] {failed.ModuleName} senkronizasyonu başarısız: {failed.ErrorMessage}");
+            }, null, TimeSpan.Zero, Interval);
         }
     }
 

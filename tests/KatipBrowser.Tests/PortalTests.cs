@@ -84,6 +84,7 @@ public class PortalTests
     {
         var (api, _) = await KatipServersFixture.SignInAsync();
         Assert.Null(await api.GetBranchKatipTokenAsync(2));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => new ApiService().SaveOrUpdateKatipTokenAsync(2, "ilk-token"));
 
         await api.SaveOrUpdateKatipTokenAsync(2, "ilk-token");
         var created = await api.GetBranchKatipTokenAsync(2);

@@ -41,4 +41,17 @@ public class SyncServiceTests(KatipServersFixture servers)
             lock (servers.State.Gate) return servers.State.Syncs.Count(s => s.BranchId == 3) == 3;
         });
     }
+
+    [Fact]
+    public async Task A_periodic_sync_that_fails_is_logged()
+    {
+        var (api, user) = await KatipServersFixture.SignInAsync();
+        var logged = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        using var sync = new SyncService(api, logged.Enqueue);
+
+        sync.Start(new SyncRequest { Token = "bilinmeyen", CompanyId = user.CompanyId, BranchId = 2 });
+
+        await KatipServersFixture.Eventually(() => logged.Count == 2);
+        Assert.All(logged, line => Assert.Contains("Sözleşmeleri", line));
+    }
 }
