@@ -189,13 +189,17 @@ namespace KatipBrowser.ViewModels
             }
             finally
             {
-                IsLoading = false;
+                if (SelectedBranch == null) IsLoading = false;
             }
         }
 
         private async Task LoadBranchDataAsync(int branchId)
         {
             IsLoading = true;
+            TcKimlik = string.Empty;
+            EdevletPassword = string.Empty;
+            _credentialId = 0;
+            HasCredential = false;
 
             try
             {
@@ -296,6 +300,11 @@ namespace KatipBrowser.ViewModels
                                      age.TotalDays < 1 ? $"{age.Hours} saat önce" : $"{age.Days} gün önce";
                         SessionInfo = $"📋 Kayıtlı oturum var - Lokal ({ageStr}, {session.Cookies.Count} çerez, Token: {(!string.IsNullOrEmpty(session.KatipToken) ? "✓" : "✗")})";
                     }
+                    else
+                    {
+                        HasSavedSession = false;
+                        SessionInfo = string.Empty;
+                    }
                 }
                 else
                 {
@@ -332,6 +341,7 @@ namespace KatipBrowser.ViewModels
                 else
                 {
                     await _apiService.CreateCredentialAsync(request);
+                    _credentialId = (await _apiService.GetBranchCredentialsAsync(request.BranchId)).FirstOrDefault()?.Id ?? 0;
                 }
 
                 HasCredential = true;
@@ -388,14 +398,15 @@ namespace KatipBrowser.ViewModels
 
         private async Task ExecuteOpenWithSession()
         {
-            if (SelectedBranch == null) return;
+            var branch = SelectedBranch;
+            if (branch == null) return;
 
             BranchSession? session = null;
 
             // Priority 1: Load from API
             try
             {
-                session = await _sessionService.LoadFromApiAsync(SelectedBranch.BranchId, _apiService);
+                session = await _sessionService.LoadFromApiAsync(branch.BranchId, _apiService);
             }
             catch
             {
@@ -405,7 +416,7 @@ namespace KatipBrowser.ViewModels
             // Priority 2: Load from local file
             if (session == null)
             {
-                session = await _sessionService.LoadFromFileAsync(SelectedBranch.BranchId);
+                session = await _sessionService.LoadFromFileAsync(branch.BranchId);
             }
 
             if (session == null)
@@ -416,7 +427,7 @@ namespace KatipBrowser.ViewModels
                 return;
             }
 
-            OnOpenBrowserWithSession?.Invoke(SelectedBranch, session);
+            OnOpenBrowserWithSession?.Invoke(branch, session);
         }
     }
 }

@@ -114,6 +114,11 @@ namespace KatipBrowser.ViewModels
                     StatusMessage = $"{list.Count} sözleşme yüklendi";
                     StatusColor = "#4ade80";
                 }
+                else
+                {
+                    StatusMessage = "⚠️ Sözleşme listesi alınamadı";
+                    StatusColor = "#f87171";
+                }
             }
             catch (Exception ex)
             {
@@ -131,6 +136,7 @@ namespace KatipBrowser.ViewModels
             IsLoading = true;
             ProcessedCount = 0;
             TotalCount = Contracts.Count;
+            var failed = new List<string>();
 
             try
             {
@@ -155,14 +161,17 @@ namespace KatipBrowser.ViewModels
                         // Rate limiting - 300ms delay
                         await Task.Delay(300);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
                         // Continue with next contract
+                        failed.Add($"{contract.BsnInterInscId} ({ex.Message})");
                     }
                 }
 
-                StatusMessage = $"✅ {ProcessedCount}/{TotalCount} sözleşme güncellendi";
-                StatusColor = "#4ade80";
+                StatusMessage = failed.Count == 0
+                    ? $"✅ {ProcessedCount}/{TotalCount} sözleşme güncellendi"
+                    : $"⚠️ {ProcessedCount}/{TotalCount} sözleşme güncellendi; başarısız: {string.Join(", ", failed)}";
+                StatusColor = failed.Count == 0 ? "#4ade80" : "#f87171";
             }
             catch (Exception ex)
             {

@@ -256,7 +256,9 @@ namespace KatipBrowser.ViewModels
             {
                 StatusMessage = "Sözleşme türleri yükleniyor...";
 
+                var branch = SelectedBranch;
                 var turler = await _isgApi.GetSozlesmeTurleriAsync();
+                if (SelectedBranch != branch) return;
 
                 Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -495,7 +497,9 @@ namespace KatipBrowser.ViewModels
 
             try
             {
+                var branch = SelectedBranch;
                 var result = await _isgApi.GetOngoingSozlesmelerAsync();
+                if (SelectedBranch != branch) return;
 
                 if (result?.TableData != null)
                 {
